@@ -307,8 +307,8 @@ namespace ActivationHelper
                 IProgress<string> report = new Progress<string>(delegate(string s) { if (running == job && !token.IsCancellationRequested) status.Text = s; });
                 try
                 {
-                    // The action's returned text becomes the status before the rescan begins, and
-                    // an exception from it skips the rescan.
+                    // The action's returned text becomes the status and stays after the rescan, so
+                    // its outcome is shown; an exception from it skips the rescan.
                     if (action != null) status.Text = await Task.Run(() => action(token, report.Report));
                     ScanResult data = await Task.Run(() => Licensing.Scan(token));
                     // After the await, a cancelled or replaced job returns without touching the
@@ -332,7 +332,7 @@ namespace ActivationHelper
                         else if (match != null) status.Text = UiText.KeyApplied;
                         else notes.Text = UiText.KeyReviewNotice + "   " + notes.Text;
                     }
-                    else status.Text = UiText.ScanDone;
+                    else if (action == null) status.Text = UiText.ScanDone;
                 }
                 catch (OperationCanceledException) { status.Text = fresh ? UiText.Stopped : "Đã dừng"; }
                 catch (Exception ex) { status.Text = ex.Message.Length == 0 ? "Tác vụ chưa hoàn tất" : ex.Message; }
