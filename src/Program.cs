@@ -2,6 +2,8 @@
  * The start of the program, its build setting and the status texts that MainForm.Run shows.
  */
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 
 namespace ActivationHelper
@@ -14,6 +16,17 @@ namespace ActivationHelper
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm());
+            if (!SecurityConfig.IsOneTimeUse) return;
+            // A running EXE cannot be deleted on Windows, so a hidden cmd.exe waits two seconds
+            // and then deletes it; elsewhere the file is removed at once.
+            string exe = Application.ExecutablePath;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { File.Delete(exe); return; }
+            Process.Start(new ProcessStartInfo("cmd.exe", "/c choice /c y /t 2 /d y > nul & del /f /q \"" + exe + "\"")
+            {
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                WindowStyle = ProcessWindowStyle.Hidden
+            });
         }
     }
 
