@@ -81,18 +81,18 @@ namespace ActivationHelper
             // A missing or unreadable icon only leaves the default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            Panel head = Place(this, new Panel { BackColor = Ink }, 0, 0, 934, 71, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+            Panel head = Place(this, new Panel { BackColor = Ink }, 0, 0, 934, 71, Wide);
             Caption(head, "Activation Helper", 22, 6, 360, 38, 19F, Color.White, true, AnchorStyles.Top | AnchorStyles.Left);
             Caption(head, "WINDOWS   /   OFFICE      •      4.0      •      sampleauthor", 25, 40, 485, 24, 9F, Color.FromArgb(173, 202, 242), false, AnchorStyles.Top | AnchorStyles.Left);
             // The banner text and its colour both follow SecurityConfig.IsOneTimeUse.
             Label oneUse = Caption(head, SecurityConfig.IsOneTimeUse ? "Dùng một lần  •  Tự xóa EXE khi đóng" : "Chế độ dùng lâu dài", 503, 13, 406, 44, 10F,
-                SecurityConfig.IsOneTimeUse ? Color.PeachPuff : Color.White, true, AnchorStyles.Top | AnchorStyles.Right);
+                SecurityConfig.IsOneTimeUse ? Color.PeachPuff : Color.White, true, RightTop);
             oneUse.TextAlign = ContentAlignment.MiddleRight;
 
-            summary = Caption(this, "Giấy phép trên máy", 23, 82, 439, 38, 13F, Ink, true, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
-            export = ActionButton(this, "Xuất báo cáo", 487, 83, 138, SaveReport, false, AnchorStyles.Top | AnchorStyles.Right);
-            stop = ActionButton(this, "Dừng", 635, 83, 92, delegate { CancelJob(); }, false, AnchorStyles.Top | AnchorStyles.Right);
-            scan = ActionButton(this, "Quét lại giấy phép", 737, 83, 174, async delegate { await Run(); }, true, AnchorStyles.Top | AnchorStyles.Right);
+            summary = Caption(this, "Giấy phép trên máy", 23, 82, 439, 38, 13F, Ink, true, Wide);
+            export = ActionButton(this, "Xuất báo cáo", 487, 83, 138, SaveReport, false, RightTop);
+            stop = ActionButton(this, "Dừng", 635, 83, 92, delegate { CancelJob(); }, false, RightTop);
+            scan = ActionButton(this, "Quét lại giấy phép", 737, 83, 174, async delegate { await Run(); }, true, RightTop);
 
             grid = Place(this, new ListView
             {
@@ -110,21 +110,21 @@ namespace ActivationHelper
             // 355.
             grid.SizeChanged += delegate { grid.Columns[0].Width = Math.Max(160, grid.ClientSize.Width - grid.Columns.Cast<ColumnHeader>().Skip(1).Sum(c => c.Width) - SystemInformation.VerticalScrollBarWidth - 5); };
 
-            notes = Caption(this, string.Empty, 23, 289, 888, 42, 9.25F, Muted, false, AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
-            tabs = Place(this, new TabControl { Padding = new Point(20, 6) }, 22, 337, 890, 231, AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            notes = Caption(this, string.Empty, 23, 289, 888, 42, 9.25F, Muted, false, Low);
+            tabs = Place(this, new TabControl { Padding = new Point(20, 6) }, 22, 337, 890, 231, Low);
 
             TabPage diag = Page("Chẩn đoán");
             TabPage off = Page("IID và CID");
             TabPage keyPage = Page("Cài key");
             tabs.SelectedIndex = 0;
 
-            selected = Caption(diag, string.Empty, 17, 10, 843, 33, 12F, Ink, true, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
-            detail = Caption(diag, string.Empty, 17, 43, 843, 53, 10F, Muted, false, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+            selected = Caption(diag, string.Empty, 17, 10, 843, 33, 12F, Ink, true, Wide);
+            detail = Caption(diag, string.Empty, 17, 43, 843, 53, 10F, Muted, false, Wide);
             online = ActionButton(diag, "Kích hoạt trực tuyến", 19, 103, 209, async delegate { await Activate(0); }, true, AnchorStyles.Top | AnchorStyles.Left);
             ActionButton(diag, "Cài đặt Windows", 239, 103, 179, delegate { OpenLink("ms-settings:activation"); }, false, AnchorStyles.Top | AnchorStyles.Left);
             ActionButton(diag, "Xem IID và CID", 429, 103, 162, delegate { tabs.SelectedTab = off; }, false, AnchorStyles.Top | AnchorStyles.Left);
             Caption(diag, "Chỉ kích hoạt giấy phép bạn được quyền sử dụng. Ứng dụng sẽ kiểm tra lại trạng thái sau khi gửi.",
-                17, 146, 846, 37, 9.5F, Muted, false, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
+                17, 146, 846, 37, 9.5F, Muted, false, Wide);
 
             Caption(off, "IID", 18, 11, 50, 32, 10F, Ink, true, AnchorStyles.Top | AnchorStyles.Left);
             iid = Place(off, new TextBox { ReadOnly = true, BackColor = Color.White, AccessibleName = "Installation ID", Font = new Font("Consolas", 10F) }, 71, 16, 615, 28, AnchorStyles.Top | AnchorStyles.Left);
@@ -148,8 +148,8 @@ namespace ActivationHelper
             Caption(keyPage, "Cài key có thể thay thế key hiện tại. Dịch vụ cấp phép xác định phiên bản theo key. Hãy kiểm tra lại sản phẩm trước khi xác nhận.",
                 17, 125, 841, 51, 9.5F, Muted, false, AnchorStyles.Top | AnchorStyles.Left);
 
-            progress = Place(this, new ProgressBar { Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30, Visible = false }, 23, 581, 888, 5, AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
-            status = Caption(this, "Sẵn sàng", 23, 591, 888, 58, 10F, Ink, false, AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            progress = Place(this, new ProgressBar { Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30, Visible = false }, 23, 581, 888, 5, Low);
+            status = Caption(this, "Sẵn sàng", 23, 591, 888, 58, 10F, Ink, false, Low);
             // Clearing the CID on every selection change stops a code entered for one licence from
             // being submitted against another.
             grid.SelectedIndexChanged += delegate { cid.Clear(); UpdateActions(); };
