@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 namespace ActivationHelper
 {
-    // ---- MODEL ----
     sealed class ScanResult
     {
         public List<ProductLicenseInfo> Items = new List<ProductLicenseInfo>();
