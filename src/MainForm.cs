@@ -316,8 +316,7 @@ namespace ActivationHelper
                     if (running != job || token.IsCancellationRequested) return;
                     // The selection is read before ShowResult rebuilds the grid, so the same
                     // licence can be reselected.
-                    ProductLicenseInfo old = Current;
-                    ShowResult(data, old);
+                    ShowResult(data, Current);
                     if (suffix != null)
                     {
                         // Matches the installed key by product family and last five characters,

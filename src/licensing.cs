@@ -163,9 +163,8 @@ static class Licensing
     /// </summary>
     static uint Number(ManagementBaseObject obj, string prop)
     {
-        string v = GetPropString(obj, prop);
         long l;
-        return long.TryParse(v, out l) ? unchecked((uint)l) : 0U;
+        return long.TryParse(GetPropString(obj, prop), out l) ? unchecked((uint)l) : 0U;
     }
     /// <summary>
     /// Falls back to a generic label for empty or over-long names (more than 180 characters), for
